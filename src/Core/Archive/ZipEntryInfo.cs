@@ -1,0 +1,26 @@
+namespace MiriTo.Core.Archive;
+
+/// <summary>
+/// One entry as the central directory describes it. The central directory is
+/// what the reader trusts, since a local header may leave its sizes to a data
+/// descriptor.
+/// </summary>
+public sealed class ZipEntryInfo
+{
+    public required string Name { get; init; }
+
+    /// <summary>The method the header names: 99 for an AES-encrypted entry.</summary>
+    public required ushort HeaderMethod { get; init; }
+
+    /// <summary>How the bytes are compressed underneath any encryption: 0 stored, 8 deflated.</summary>
+    public required ushort ActualMethod { get; init; }
+
+    public required uint Crc { get; init; }
+    public required long CompressedSize { get; init; }
+    public required long UncompressedSize { get; init; }
+    public required long LocalHeaderOffset { get; init; }
+    public required bool Encrypted { get; init; }
+
+    /// <summary>The DOS time stamp, which has no zone: it is the writing machine's local time.</summary>
+    public required DateTime LastWriteLocal { get; init; }
+}

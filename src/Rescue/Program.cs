@@ -1,0 +1,1 @@
+return await MiriTo.Rescue.Cli.RunAsync(args);
