@@ -23,10 +23,9 @@ public static class Cli
             return Ok;
         }
 
-        var options = Options.Parse(args);
-
         try
         {
+            var options = Options.Parse(args);
             return args[0].ToLowerInvariant() switch
             {
                 "open" or "extract" => await Commands.OpenAsync(options),

@@ -49,12 +49,13 @@ public sealed class Options
                 case "-p" or "--password":                    o.Password = Next(args, ref i, "--password"); break;
                 case "--password-file":
                     var file = Next(args, ref i, "--password-file");
-                    if (!File.Exists(file)) throw new RescueException($"No password file at {file}.");
+                    if (!File.Exists(file)) throw new RescueException($"No password file at {file}.", exitCode: Cli.BadRequest);
                     // Trimming drops the trailing newline that most editors add. A file holding
                     // only whitespace therefore counts as empty below.
                     o.Password = File.ReadAllText(file).Trim();
                     if (o.Password.Length == 0) throw new RescueException($"{file} is empty.",
-                                                                           "Write the archive password into it, or drop --password-file and let the tool prompt.");
+                                                                           "Write the archive password into it, or drop --password-file and let the tool prompt.",
+                                                                           Cli.BadRequest);
                     break;
                 case "--database" or "--db":                  o.DatabasePath = Next(args, ref i, "--database"); break;
                 case "--base" or "--full":                    o.BasePath = Next(args, ref i, "--base"); break;
@@ -66,7 +67,7 @@ public sealed class Options
                     // A lone "-" also lands here and is rejected.
                     if (a.StartsWith('-'))
                         throw new RescueException($"\"{a}\" is not an option this tool knows.",
-                                                  "Run \"mirito-rescue --help\" for the list.");
+                                                  "Run \"mirito-rescue --help\" for the list.", Cli.BadRequest);
                     // Only the first bare argument becomes the target; any later ones are ignored
                     // without an error.
                     if (o.Target.Length == 0) o.Target = a;
@@ -83,13 +84,13 @@ public sealed class Options
     public string RequireTarget(string what) =>
         Target.Length > 0 ? Target
             : throw new RescueException($"This command needs {what}.",
-                $"For example: mirito-rescue {Command} \"D:\\Backups\\Sales_20260901_020000_full.zip\"");
+                $"For example: mirito-rescue {Command} \"D:\\Backups\\Sales_20260901_020000_full.zip\"", Cli.BadRequest);
 
     private static string Next(string[] args, ref int i, string option)
     {
         // Advancing i through the ref makes the caller's loop skip the value. The value is taken
         // as-is even if it starts with '-', so "--out --yes" sets the folder to "--yes".
-        if (++i >= args.Length) throw new RescueException($"{option} needs a value after it.");
+        if (++i >= args.Length) throw new RescueException($"{option} needs a value after it.", exitCode: Cli.BadRequest);
         return args[i];
     }
 }
