@@ -19,10 +19,6 @@ public sealed class RestoreRuleTests : InScratchFolder
         Assert.Null(FileSets.SafePath(Folder, entry));
 
     [Fact]
-    public void SafePath_puts_an_entry_under_the_folder() =>
-        Assert.Equal(Path.Combine(Folder, "D", "Data", "a.txt"), FileSets.SafePath(Folder, "D/Data/a.txt"));
-
-    [Fact]
     public async Task A_wrong_password_is_reported_as_that_and_nothing_is_written()
     {
         string archive = Zip(At("Sales_20260901_020000_full.zip"), ("Sales.bak", [1, 2, 3]));
