@@ -567,6 +567,12 @@ public static class FileSets
         {
             return Refuse(ex.Message.Trim());
         }
+        catch
+        {
+            // Cancelled, or anything else: the archive is closed all the same.
+            reader.Dispose();
+            throw;
+        }
 
         (BaseArchive? Base, string Reason) Refuse(string why)
         {

@@ -9,19 +9,21 @@ using ICSharpCode.SharpZipLib.Zip;
 namespace MiriTo.Rescue.Tests;
 
 /// <summary>
-/// Archives the tests write themselves, AES-256 with SharpZipLib, so the reader is checked against a
+/// Archives the tests write themselves, AES-256 (or AES-128) with SharpZipLib, so the reader is checked against a
 /// writer that is not its own; and the tool run as a person runs it, with what it prints.
 /// </summary>
 public static class Archives
 {
     public const string Password = "correct horse battery";
 
-    public static string Zip(string path, params (string Name, byte[] Bytes)[] entries)
+    public static string Zip(string path, params (string Name, byte[] Bytes)[] entries) => Zip(path, 256, entries);
+
+    public static string Zip(string path, int aesKeySize, params (string Name, byte[] Bytes)[] entries)
     {
         using var zip = new ZipOutputStream(File.Create(path)) { Password = Password };
         foreach (var (name, bytes) in entries)
         {
-            zip.PutNextEntry(new ZipEntry(name) { AESKeySize = 256, DateTime = new DateTime(2026, 9, 1, 2, 0, 0) });
+            zip.PutNextEntry(new ZipEntry(name) { AESKeySize = aesKeySize, DateTime = new DateTime(2026, 9, 1, 2, 0, 0) });
             zip.Write(bytes);
             zip.CloseEntry();
         }

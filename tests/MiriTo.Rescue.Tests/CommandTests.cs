@@ -10,10 +10,12 @@ public sealed class CommandTests : InScratchFolder
 {
     private static readonly byte[] Dump = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("INSERT INTO Sales VALUES (1);\n", 500)));
 
-    [Fact]
-    public async Task Open_writes_a_database_backups_dump_beside_it()
+    [Theory]
+    [InlineData(256)]
+    [InlineData(128)]
+    public async Task Open_writes_a_database_backups_dump_beside_it(int aesKeySize)
     {
-        string archive = Zip(At("Sales_20260901_020000_full.zip"), ("Sales.bak", Dump));
+        string archive = Zip(At("Sales_20260901_020000_full.zip"), aesKeySize, ("Sales.bak", Dump));
 
         var (code, output, _) = await RunAsync("open", archive, "-p", Password);
 

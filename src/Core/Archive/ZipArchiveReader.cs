@@ -129,6 +129,7 @@ public sealed class ZipArchiveReader : IDisposable
 
             var name = Encoding.UTF8.GetString(directory, o + 46, nameLength);
             var actualMethod = method;
+            byte aesStrength = 3; // AES-256 unless the 0x9901 field says otherwise
 
             // A Zip64 extra field carries any counts and sizes that overflowed 32 bits.
             var extraAt = o + 46 + nameLength;
@@ -159,6 +160,7 @@ public sealed class ZipArchiveReader : IDisposable
                 }
                 else if (id == 0x9901 && size >= 7)
                 {
+                    aesStrength = directory[body + 4];
                     actualMethod = BinaryPrimitivesLE.ReadUInt16(directory, body + 5);
                 }
 
@@ -175,6 +177,7 @@ public sealed class ZipArchiveReader : IDisposable
                 UncompressedSize = uncompressed,
                 LocalHeaderOffset = localOffset,
                 Encrypted = method == 99,
+                AesStrength = aesStrength,
                 LastWriteLocal = FromDosDateTime(modified),
             });
 
@@ -218,7 +221,8 @@ public sealed class ZipArchiveReader : IDisposable
                     $"Entry '{entry.Name}' is encrypted but no archive password was supplied.");
             }
 
-            var salt = new byte[16];
+            // The salt is 8 bytes for AES-128, 12 for AES-192 and 16 for AES-256.
+            var salt = new byte[4 + 4 * entry.AesStrength];
             ReadExactly(salt);
             var verifier = new byte[2];
             ReadExactly(verifier);
@@ -230,7 +234,7 @@ public sealed class ZipArchiveReader : IDisposable
                     $"Wrong archive password for entry '{entry.Name}'.");
             }
 
-            var cipherLength = stored - 28;
+            var cipherLength = stored - salt.Length - verifier.Length - 10;
             source = aes = new AesDecryptStream(_stream, cipherLength, keys, ownsBase: false);
         }
         else

@@ -21,6 +21,12 @@ public sealed class ZipEntryInfo
     public required long LocalHeaderOffset { get; init; }
     public required bool Encrypted { get; init; }
 
+    /// <summary>
+    /// The key size an AES entry's 0x9901 field names: 1 for AES-128, 2 for AES-192, 3 for AES-256.
+    /// It says how long the entry's salt is, so it is needed before a byte can be decrypted.
+    /// </summary>
+    public required byte AesStrength { get; init; }
+
     /// <summary>The DOS time stamp, which has no zone: it is the writing machine's local time.</summary>
     public required DateTime LastWriteLocal { get; init; }
 }
