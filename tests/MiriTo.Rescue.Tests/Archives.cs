@@ -9,8 +9,9 @@ using ICSharpCode.SharpZipLib.Zip;
 namespace MiriTo.Rescue.Tests;
 
 /// <summary>
-/// Archives the tests write themselves, AES-256 (or AES-128) with SharpZipLib, so the reader is checked against a
-/// writer that is not its own; and the tool run as a person runs it, with what it prints.
+/// Archives the tests write themselves, AES-256 (or AES-128) with SharpZipLib, so the reader is
+/// checked against a writer that is not its own; and the tool run as a person runs it, with what it
+/// prints.
 /// </summary>
 public static class Archives
 {
