@@ -123,10 +123,9 @@ public static class ZipFlagRepair
         // The end-of-central-directory record sits within the last 22 bytes
         // plus a comment of up to 64 KiB.
         var tailLength = (int)Math.Min(length, 22 + 65535);
-        var window = tailLength;
         var tail = ReadAt(stream, length - tailLength, tailLength);
         var eocd = -1;
-        for (var at = window - 22; at >= 0; at--)
+        for (var at = tailLength - 22; at >= 0; at--)
         {
             if (U32(tail, at) == EndOfCentralDirectory)
             {
@@ -139,7 +138,7 @@ public static class ZipFlagRepair
             return (patches, 0, "no central directory");
         }
 
-        var eocdOffset = length - window + eocd;
+        var eocdOffset = length - tailLength + eocd;
         var entries = (long)U16(tail, eocd + 10);
         var directoryOffset = (long)U32(tail, eocd + 16);
         var directoryEnd = eocdOffset;
@@ -177,29 +176,29 @@ public static class ZipFlagRepair
 
         var central = ReadAt(stream, directoryOffset, (int)(directoryEnd - directoryOffset));
         var found = 0;
-        var at0 = 0;
+        var entryAt = 0;
         for (var i = 0L; i < entries; i++)
         {
-            if (at0 + 46 > central.Length || U32(central, at0) != CentralHeaderSignature)
+            if (entryAt + 46 > central.Length || U32(central, entryAt) != CentralHeaderSignature)
             {
                 break;
             }
-            var flags = U16(central, at0 + 8);
-            var method = U16(central, at0 + 10);
-            var nameLength = U16(central, at0 + 28);
-            var extraLength = U16(central, at0 + 30);
-            var commentLength = U16(central, at0 + 32);
-            var localOffset = (long)U32(central, at0 + 42);
+            var flags = U16(central, entryAt + 8);
+            var method = U16(central, entryAt + 10);
+            var nameLength = U16(central, entryAt + 28);
+            var extraLength = U16(central, entryAt + 30);
+            var commentLength = U16(central, entryAt + 32);
+            var localOffset = (long)U32(central, entryAt + 42);
             if (localOffset == uint.MaxValue)
             {
-                localOffset = Zip64LocalOffset(central, at0, nameLength, extraLength);
+                localOffset = Zip64LocalOffset(central, entryAt, nameLength, extraLength);
             }
 
             // An AES entry whose central record lacks the encryption bit gets
             // it set there and, when its local header can be found, there too.
             if (method == AesMethod && (flags & 1) == 0)
             {
-                patches.Add(directoryOffset + at0 + 8);
+                patches.Add(directoryOffset + entryAt + 8);
                 if (localOffset >= 0 && localOffset + 30 <= length &&
                     U32(ReadAt(stream, localOffset, 4), 0) == LocalHeaderSignature)
                 {
@@ -208,7 +207,7 @@ public static class ZipFlagRepair
                 found++;
             }
 
-            at0 += 46 + nameLength + extraLength + commentLength;
+            entryAt += 46 + nameLength + extraLength + commentLength;
         }
         return (patches, found, null);
     }
