@@ -23,7 +23,7 @@ public static partial class SecretScanner
     {
         var bytes = ReadSharing(databasePath);
         // Turns the bytes into text so the regex can scan the store, binary parts included.
-        var text = Encoding.GetEncoding(28591).GetString(bytes);
+        var text = Encoding.Latin1.GetString(bytes);
 
         var matches = KeyThenBlob().Matches(text);
         if (matches.Count == 0) return null;
