@@ -261,8 +261,7 @@ public sealed class ZipArchiveReader : IDisposable
     public async Task<long> ExtractAsync(ZipEntryInfo entry, string? password, Stream target,
         IProgress<long>? progress = null, CancellationToken ct = default)
     {
-        AesDecryptStream? aes = null;
-        await using var src = OpenEntry(entry, password, out aes);
+        await using var src = OpenEntry(entry, password, out var aes);
 
         var crc = new Crc32();
         var buffer = new byte[256 * 1024];
