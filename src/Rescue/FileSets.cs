@@ -132,8 +132,7 @@ public static class FileSets
     /// Where every manifest file will land, without writing anything. It tells "all new" from
     /// "some already exist here" (an interrupted or repeated restore), so the restore screen can
     /// offer to keep what is already there.
-    /// </summary>
-    /// <summary>
+    ///
     /// Throws rather than dropping an entry, because a wrong restore that says it worked is exactly
     /// what this whole project exists to prevent.
     /// </summary>
@@ -525,7 +524,7 @@ public static class FileSets
         string? set = ArchiveName.Parse(self)?.Database;
         result.AddRange(archives
             .Select(ArchiveName.Parse)
-            .Where(a => a is not null && a!.Kind == "full")
+            .Where(a => a is not null && a.Kind == "full")
             .Select(a => a!)
             .Where(a => !result.Contains(a.Path, StringComparer.OrdinalIgnoreCase) && !Path.GetFullPath(a.Path).Equals(self, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(a => set is not null && a.Database.Equals(set, StringComparison.OrdinalIgnoreCase))
