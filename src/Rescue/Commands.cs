@@ -38,9 +38,7 @@ public static class Commands
     {
         foreach (ZipEntryInfo entry in reader.Entries.Where(e => !e.Name.EndsWith('/')))
         {
-            string path = FileSets.SafePath(outFolder, entry.Name)
-                ?? throw new FileSets.UnsafeEntryException(entry.Name,
-                    $"The archive contains an entry that would be written outside {Path.GetFullPath(outFolder)}: \"{entry.Name}\".");
+            string path = FileSets.SafePath(outFolder, entry.Name) ?? throw FileSets.Escapes(outFolder, entry.Name);
             if (File.Exists(path) && !Out.Confirm($"{path} already exists. Overwrite it?", assumeYes))
             {
                 Out.Warn($"{path} kept as it was.");

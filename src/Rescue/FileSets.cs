@@ -149,7 +149,7 @@ public static class FileSets
         return new Plan(files, folders, outFolder);
     }
 
-    private static UnsafeEntryException Escapes(string root, string entry) => new(
+    internal static UnsafeEntryException Escapes(string root, string entry) => new(
         entry,
         $"The archive contains an entry that would be written outside {Path.GetFullPath(root)}: \"{entry}\".");
 
